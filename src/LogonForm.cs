@@ -22,7 +22,6 @@ using L2.CommonControls;
 using L2.CommonControls.InstanceChecker;
 using DealingRest.Utils;
 using DealingRest.Controls;
-using L2.GeneralFunctionLibrary.Encryption;
 using L2.GeneralFunctionLibrary.Instrument;
 using L2.GeneralFunctionLibrary.Logger;
 using L2.GeneralFunctionLibrary.RemoteConfigSystem;

@@ -4,11 +4,7 @@ using System.DirectoryServices.ActiveDirectory;
 using System.IO;
 using System.Web.Services.Protocols;
 using System.Windows.Forms;
-using L2.BusinessLibrary.Session;
-using L2.CommonControls.Logon;
-using L2.GeneralFunctionLibrary.Encryption;
 using L2.GeneralFunctionLibrary.Logger;
-using L2.MessagingLibrary.L2JRpcSesssion;
 using L2Logon.UserDiagnostics;
 using L2Logon.WebSvc;
 

@@ -221,4 +221,27 @@ namespace L2Logon.WebSvc {
             }
         }
     }
+
+    /// <remarks/>
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Web.Services", "4.0.30319.1")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    [System.Web.Services.WebServiceBindingAttribute(Name="AuthenticationServiceSoapBinding", Namespace="java:uk.co.bratevik.enterprise.common.security")]
+    public partial class AuthenticationService : System.Web.Services.Protocols.SoapHttpClientProtocol {
+        
+        /// <remarks/>
+        public AuthenticationService() {
+            this.Url = "https://www.logon-service.example/enterprise/webservices9/AuthenticationService";
+        }
+        
+        /// <remarks/>
+        [System.Web.Services.Protocols.SoapDocumentMethodAttribute("", RequestNamespace="java:uk.co.bratevik.enterprise.common.security", ResponseNamespace="java:uk.co.bratevik.enterprise.common.security", Use=System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle=System.Web.Services.Protocols.SoapParameterStyle.Wrapped)]
+        [return: System.Xml.Serialization.XmlElementAttribute("return", IsNullable=true)]
+        public AuthenticatedL2Client authenticateGetKey(string userName, string password) {
+            object[] results = this.Invoke("authenticateGetKey", new object[] {
+                        userName,
+                        password});
+            return ((AuthenticatedL2Client)(results[0]));
+        }
+    }
 }
