@@ -83,7 +83,7 @@ namespace L2.Business.Rest.Session
                 throw new InvalidOperationException("Dealing REST not reachable at " + _session.Environment.Url, response.ErrorException);
             var answer = response.Data ?? new LoginResponse();
             _restApi.IsInternalUser = answer.internalUser;
-            WasLoginLDAP = ldap && response.IsSuccessful && ProcessRestLoginError(answer) == null;
+            WasLoginLDAP = ldap && answer.internalUser && response.IsSuccessful && ProcessRestLoginError(answer) == null;
             return answer;
         }
 
