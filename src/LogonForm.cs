@@ -1918,8 +1918,7 @@ namespace L2Logon
         {
             String assemblyFilePath = typeof(LogonForm).Assembly.Location;
             // Troubleshooter.exe is expected in the same folder as this assembly.
-            assemblyFilePath = assemblyFilePath.Substring(0, assemblyFilePath.LastIndexOf('\\')) +
-                               "\\Troubleshooter.exe";
+            assemblyFilePath = Path.Combine(Path.GetDirectoryName(assemblyFilePath), "Troubleshooter.exe");
 
             Process.Start(assemblyFilePath);
         }
