@@ -578,6 +578,10 @@ namespace L2Logon
         protected override void OnLoad(EventArgs e)
         {
             base.OnLoad(e);
+            // The dictionaries and the admin flag are filled before Go, which an auto-logon
+            // starts from here and which reads them.
+            LoadRegistrySettings();
+            SetEnvironmentAndAuthentication();
             // KeyPreview lets the form see Ctrl+D before the focused control does.
             KeyPreview = true;
 
@@ -1780,10 +1784,8 @@ namespace L2Logon
 
         private void Form1Shown(object sender, EventArgs e)
         {
-            // The dictionaries and the admin flag are filled here. EnableDemoLogin depends on
-            // _mBIsAdmin, so it has to follow. Shown fires after OnLoad and Go have run.
-            LoadRegistrySettings();
-            SetEnvironmentAndAuthentication();
+            // EnableDemoLogin depends on _mBIsAdmin, which OnLoad has set. Shown fires after OnLoad
+            // and Go have run.
             FormClosing += Form1FormClosing;
 
             EnableDemoLogin();
