@@ -1,0 +1,166 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using L2.Business.Rest.Utils;
+using L2.GeneralFunctionLibrary;
+using L2Logon.UserDiagnostics;
+using LORROTEC.L2.FrontEnd.DealingRest.TokenManagement;
+using RestSharp;
+using Xunit;
+
+namespace L2Logon.Tests
+{
+    [Collection("L2")]
+    public class StartAndEntryTests
+    {
+        private readonly ServerFixture _server;
+
+        public StartAndEntryTests(ServerFixture server)
+        {
+            _server = server;
+        }
+
+        [Fact]
+        public void StartSwitchesIntoDotNetAndShowsTheTranslatedLogonWindow()
+        {
+            var start = Directory.GetCurrentDirectory();
+            var root = Path.Combine(Path.GetTempPath(), "l2start" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(root, "DotNet"));
+            File.Copy("Translations.xml", Path.Combine(root, "DotNet", "Translations.xml"));
+            // Mono reads the configuration file relative to the working folder: load it before leaving,
+            // and again once back.
+            Assert.NotNull(ConfigurationManager.AppSettings["L2Logon_LDAP_Group"]);
+            string title = null, status = null, userLabel = null, folder = null;
+            EventHandler idle = null;
+            idle = (s, e) =>
+            {
+                var form = Application.OpenForms.Cast().FirstOrDefault(f => f.Visible);
+                if (form == null)
+                    return;
+                Application.Idle -= idle;
+                if (!(form is LogonForm))
+                {
+                    title = form.Text + ": " + Ui.Field<string>(form, "msgbox_text");
+                    form.Close();
+                    return;
+                }
+                title = form.Text;
+                status = Ui.Field<Label>(form, "labelStatus").Text;
+                userLabel = Ui.Field<Label>(form, "label1").Text;
+                folder = Directory.GetCurrentDirectory();
+                form.Close();
+            };
+            try
+            {
+                Directory.SetCurrentDirectory(root);
+                Application.Idle += idle;
+                typeof(LogonForm).Assembly.GetType("L2Logon.Program")
+                    .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(start);
+                Directory.Delete(root, true);
+                ConfigurationManager.RefreshSection("appSettings");
+            }
+            Assert.Equal("L2 Logon", title);
+            Assert.Equal("Please enter your login details", status);
+            Assert.Equal("User Name", userLabel);
+            Assert.Equal(Path.Combine(root, "DotNet"), folder.TrimEnd('/', '\\'));
+        }
+
+        [Fact]
+        public void EnteringCredentialsEnablesPasswordThenLoginAndEnterPressesLogin()
+        {
+            using (var host = new Host())
+            {
+                var access = host.Access;
+                Assert.False(access.Password.Enabled);
+                access.UsrName.Text = "nobody";
+                Assert.True(access.Password.Enabled);
+                Assert.False(access.LoginButton.Enabled);
+                access.Password.Text = "pw";
+                Assert.True(access.LoginButton.Enabled);
+
+                access.UsrName.Text = "";
+                Assert.False(access.Password.Enabled);
+                Assert.Equal("", access.Password.Text);
+                Assert.False(access.LoginButton.Enabled);
+
+                access.UsrName.Text = "nobody";
+                access.Password.Text = "pw";
+                host.Call("ControlsKeyDown", access.Password, new KeyEventArgs(Keys.Enter));
+                Assert.True(_server.Saw("POST /Production/session"));
+            }
+        }
+
+        [Fact]
+        public void ConnectionToTryFirstFollowsTheUserAndThePriority()
+        {
+            var internalEntry = new Connection { URL = "a", Priority = Connection.PRIORITY_INTERNAL };
+            var plain = new Connection { URL = "b" };
+            var both = new List<Connection> { internalEntry, plain };
+
+            Assert.Same(internalEntry, LogonForm.ConnectionToTryFirst(both, true));
+            Assert.Same(plain, LogonForm.ConnectionToTryFirst(both, false));
+            Assert.Same(internalEntry, LogonForm.ConnectionToTryFirst(new List<Connection> { internalEntry }, false));
+            var noInternal = new List<Connection> { plain, new Connection { URL = "c", Priority = "internal " } };
+            Assert.Same(plain, LogonForm.ConnectionToTryFirst(noInternal, true));
+            Assert.Throws<ArgumentOutOfRangeException>(() => LogonForm.ConnectionToTryFirst(new List<Connection>(), true));
+        }
+
+        private class RecordingTokenManager : IRestfulTokenManager
+        {
+            public object[] Received;
+
+            public void SetSecurityTokens(AccountModel accountModel, Parameter xSecurityToken, Parameter cst, Parameter account)
+            {
+                Received = new object[] { accountModel, xSecurityToken, cst, account };
+            }
+        }
+
+        [Fact]
+        public void TokenResponseSetterHandsTheTokensToTheManager()
+        {
+            var manager = new RecordingTokenManager();
+            var model = new AccountModel();
+            var token = new Parameter("X-SECURITY-TOKEN", "t", ParameterType.HttpHeader);
+            var cst = new Parameter("CST", "c", ParameterType.HttpHeader);
+
+            new TokenResponseSetter(manager).SetSecurityTokens(model, token, cst, null);
+
+            Assert.Equal(new object[] { model, token, cst, null }, manager.Received);
+        }
+
+        [Fact]
+        public void UserGroupMapperMatchesConfiguredPrefixesAndOnlyUserGroupsAsUsers()
+        {
+            // Once a SOAP proxy has run, Mono's System.Web answers for the application settings, so
+            // the mapper reads App.config in a domain of its own.
+            var domain = AppDomain.CreateDomain("mapper", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.DoCallBack(CheckUserGroupMapper);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        private static void CheckUserGroupMapper()
+        {
+            var mapper = new UserGroupMapper();
+
+            Assert.True(mapper.IsL2UserGroup("CN=L2Admins,OU=Groups"));
+            Assert.False(mapper.IsL2User("CN=L2Admins,OU=Groups"));
+            Assert.True(mapper.IsL2User("CN=L2DevUsers,OU=Groups"));
+            Assert.False(mapper.IsL2UserGroup("OU=Groups,CN=L2Users"));
+            Assert.False(mapper.IsL2UserGroup("cn=l2users"));
+        }
+    }
+}
