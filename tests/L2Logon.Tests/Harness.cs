@@ -6,6 +6,7 @@ using System.Net;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using L2.Business;
 using L2.CommonControls;
 using L2StubServer;
 using Microsoft.Win32;
@@ -122,6 +123,7 @@ namespace L2Logon.Tests
         public void Dispose()
         {
             _watcher.Stop();
+            InitEvent.Instance.InitComplete -= (Action)Delegate.CreateDelegate(typeof(Action), Form, "InstanceInitComplete");
             CommonCommands.ResetApplication();
             Form.Dispose();
             SetAdministrator(null);
