@@ -26,10 +26,15 @@ namespace L2Logon.Tests
             Server.Start();
         }
 
-        public bool Saw(string start)
+        public int Count(string start)
         {
             lock (Server.Requests)
-                return Server.Requests.Exists(r => r.StartsWith(start));
+                return Server.Requests.FindAll(r => r.StartsWith(start)).Count;
+        }
+
+        public bool Saw(string start)
+        {
+            return Count(start) > 0;
         }
 
         public void Post(string pathAndQuery)
@@ -61,9 +66,9 @@ namespace L2Logon.Tests
         public bool LoggedOn;
         private readonly System.Windows.Forms.Timer _watcher = new System.Windows.Forms.Timer { Interval = 100 };
 
-        public Host(bool admin = false, Action<LogonForm> beforeShow = null)
+        public Host(string administrator = null, Action<LogonForm> beforeShow = null)
         {
-            SetAdministrator(admin ? "Y" : null);
+            SetAdministrator(administrator);
             Form = new LogonForm();
             Access = Form;
             Form.LoggedOn += (s, e) => LoggedOn = true;

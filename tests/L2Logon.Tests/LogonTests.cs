@@ -23,17 +23,11 @@ namespace L2Logon.Tests
             _server = server;
         }
 
-        private int Count(string start)
-        {
-            lock (_server.Server.Requests)
-                return _server.Server.Requests.Count(r => r.StartsWith(start));
-        }
-
         /// <summary>An administrator's host using the Test authentication address through the stub server as proxy.</summary>
         private static Host SoapHost()
         {
             System.Environment.SetEnvironmentVariable("http_proxy", "http://localhost:8400");
-            var host = new Host(admin: true);
+            var host = new Host("Y");
             host.Access.URLSelection.Text = "Test";
             host.Access.L2InstanceSelection.Text = "Test";
             return host;
@@ -221,11 +215,11 @@ namespace L2Logon.Tests
             {
                 host.LogOn("trader", "secret");
                 Assert.True(Ui.WaitFor(() => host.LoggedOn));
-                var logons = Count("LOGON TRADER1");
+                var logons = _server.Count("LOGON TRADER1");
 
                 _server.Post("/secom/drop?user=TRADER1");
 
-                Assert.True(Ui.WaitFor(() => Count("LOGON TRADER1") == logons + 1));
+                Assert.True(Ui.WaitFor(() => _server.Count("LOGON TRADER1") == logons + 1));
                 Assert.Empty(host.Dialogs);
             }
         }
@@ -237,13 +231,13 @@ namespace L2Logon.Tests
             {
                 host.LogOn("trader", "secret");
                 Assert.True(Ui.WaitFor(() => host.LoggedOn));
-                var logouts = Count("SEND Management 35=5|49=TRADER1|56=TRADER1|");
+                var logouts = _server.Count("SEND Management 35=5|49=TRADER1|56=TRADER1|");
                 InitEvent.Instance.RaiseInitComplete();
 
                 host.Call("ControlsKeyDown", host.Access.UsrName, new KeyEventArgs(Keys.Enter));
 
                 Assert.False(host.Form.Visible);
-                Assert.True(Ui.WaitFor(() => Count("SEND Management 35=5|49=TRADER1|56=TRADER1|") == logouts + 1));
+                Assert.True(Ui.WaitFor(() => _server.Count("SEND Management 35=5|49=TRADER1|56=TRADER1|") == logouts + 1));
             }
         }
 
