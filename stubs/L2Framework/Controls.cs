@@ -84,6 +84,7 @@ namespace L2.CommonControls
             FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition = FormStartPosition.CenterParent;
             var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Dock = DockStyle.Bottom };
+            ok.Click += (sender, e) => Close();
             Controls.Add(_reason);
             Controls.Add(ok);
             AcceptButton = ok;

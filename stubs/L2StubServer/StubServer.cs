@@ -115,7 +115,17 @@ namespace L2StubServer
                 {
                     return;
                 }
-                ThreadPool.QueueUserWorkItem(_ => Answer(context));
+                ThreadPool.QueueUserWorkItem(_ =>
+                {
+                    try
+                    {
+                        Answer(context);
+                    }
+                    catch (Exception e)
+                    {
+                        Console.WriteLine("HTTP request failed: " + e.Message);
+                    }
+                });
             }
         }
 
