@@ -12,7 +12,7 @@ namespace L2.GeneralFunctionLibrary.Logger
         private static readonly object Sync = new object();
         private static string _folder = "Logs";
 
-        public static string LogFile
+        private static string LogFile
         {
             get { return Path.Combine(_folder, "L2Logon.log"); }
         }

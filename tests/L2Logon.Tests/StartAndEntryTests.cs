@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -24,17 +23,11 @@ namespace L2Logon.Tests
             _server = server;
         }
 
-        [Fact]
-        public void StartSwitchesIntoDotNetAndShowsTheTranslatedLogonWindow()
+        /// <summary>Runs Program.Main in the folder; returns the first window's title, status, user label and working folder.</summary>
+        private static string[] RunMain(string folder)
         {
             var start = Directory.GetCurrentDirectory();
-            var root = Path.Combine(Path.GetTempPath(), "l2start" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(root, "DotNet"));
-            File.Copy("Translations.xml", Path.Combine(root, "DotNet", "Translations.xml"));
-            // Mono reads the configuration file relative to the working folder: load it before leaving,
-            // and again once back.
-            Assert.NotNull(ConfigurationManager.AppSettings["L2Logon_LDAP_Group"]);
-            string title = null, status = null, userLabel = null, folder = null;
+            var seen = new string[4];
             EventHandler idle = null;
             idle = (s, e) =>
             {
@@ -42,21 +35,18 @@ namespace L2Logon.Tests
                 if (form == null)
                     return;
                 Application.Idle -= idle;
-                if (!(form is LogonForm))
+                seen[0] = form is LogonForm ? form.Text : form.Text + ": " + Ui.Field<string>(form, "msgbox_text");
+                if (form is LogonForm)
                 {
-                    title = form.Text + ": " + Ui.Field<string>(form, "msgbox_text");
-                    form.Close();
-                    return;
+                    seen[1] = Ui.Field<Label>(form, "labelStatus").Text;
+                    seen[2] = Ui.Field<Label>(form, "label1").Text;
+                    seen[3] = Directory.GetCurrentDirectory().TrimEnd('/', '\\');
                 }
-                title = form.Text;
-                status = Ui.Field<Label>(form, "labelStatus").Text;
-                userLabel = Ui.Field<Label>(form, "label1").Text;
-                folder = Directory.GetCurrentDirectory();
                 form.Close();
             };
             try
             {
-                Directory.SetCurrentDirectory(root);
+                Directory.SetCurrentDirectory(folder);
                 Application.Idle += idle;
                 typeof(LogonForm).Assembly.GetType("L2Logon.Program")
                     .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
@@ -64,13 +54,27 @@ namespace L2Logon.Tests
             finally
             {
                 Directory.SetCurrentDirectory(start);
-                Directory.Delete(root, true);
-                ConfigurationManager.RefreshSection("appSettings");
             }
-            Assert.Equal("L2 Logon", title);
-            Assert.Equal("Please enter your login details", status);
-            Assert.Equal("User Name", userLabel);
-            Assert.Equal(Path.Combine(root, "DotNet"), folder.TrimEnd('/', '\\'));
+            return seen;
+        }
+
+        [Fact]
+        public void StartSwitchesIntoDotNetAndShowsTheTranslatedLogonWindowOrTheFailure()
+        {
+            var root = Path.Combine(Path.GetTempPath(), "l2start" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(root, "DotNet"));
+            File.Copy("Translations.xml", Path.Combine(root, "DotNet", "Translations.xml"));
+            try
+            {
+                Assert.Equal(new[] { "L2 Logon", "Please enter your login details", "User Name", Path.Combine(root, "DotNet") }, RunMain(root));
+                var failure = RunMain(Directory.CreateDirectory(Path.Combine(root, "Other")).FullName)[0];
+                Assert.StartsWith("L2 Error: ", failure);
+                Assert.Contains("Other/DotNet", failure);
+            }
+            finally
+            {
+                Directory.Delete(root, true);
+            }
         }
 
         [Fact]
@@ -93,8 +97,9 @@ namespace L2Logon.Tests
 
                 access.UsrName.Text = "nobody";
                 access.Password.Text = "pw";
+                var restLogons = _server.Count("POST /Production/session");
                 host.Call("ControlsKeyDown", access.Password, new KeyEventArgs(Keys.Enter));
-                Assert.True(_server.Saw("POST /Production/session"));
+                Assert.Equal(restLogons + 1, _server.Count("POST /Production/session"));
             }
         }
 
