@@ -48,7 +48,7 @@ namespace L2StubServer
 
         public static void Main(string[] args)
         {
-            var options = new Dictionary<string, string> { { "--users", "users.xml" }, { "--http-port", "8400" }, { "--secom-port", "7000" } };
+            var options = new Dictionary<string, string> { { "--users", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "users.xml") }, { "--http-port", "8400" }, { "--secom-port", "7000" } };
             for (int i = 0; i + 1 < args.Length; i += 2)
                 options[args[i]] = args[i + 1];
             var server = new StubServer(options["--users"], int.Parse(options["--http-port"]), int.Parse(options["--secom-port"]));
