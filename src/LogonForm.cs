@@ -738,45 +738,49 @@ namespace L2Logon
                         if (!version.StartsWith("v"))
                             continue;
                         
-                        RegistryKey childKey = ndpKey.OpenSubKey(version);
-                        if (childKey == null)
-                            continue;
-
-                        var v1 = childKey.GetValue("Version", "").ToString();
-                        var v2 = childKey.GetValue("SP", "").ToString();
-                        var v3 = childKey.GetValue("Install", "").ToString();
-
-                        if (!string.Empty.Equals(v3) && !string.Empty.Equals(v2) && string.Equals(v3, "1"))
-                            framwork.Add(String.Format("{0} ({1} SP{2})", version, v1, v2));
-
-                        // A version key with its own Version value is taken as complete. Only keys
-                        // without one are searched one level down.
-                        if (!string.Empty.Equals(v1))
-                            continue;
-
-                        string[] subsubkeyNames = childKey.GetSubKeyNames();
-                        foreach (string subName in subsubkeyNames)
+                        using (RegistryKey childKey = ndpKey.OpenSubKey(version))
                         {
-                            RegistryKey subChildKey = childKey.OpenSubKey(subName);
-                            if (subChildKey == null)
+                            if (childKey == null)
                                 continue;
 
-                            v1 = subChildKey.GetValue("Version", "").ToString();
-                            // v2 keeps the parent key's SP unless the subkey has a Version.
-                            // Entries with an SP start with a leading space.
+                            var v1 = childKey.GetValue("Version", "").ToString();
+                            var v2 = childKey.GetValue("SP", "").ToString();
+                            var v3 = childKey.GetValue("Install", "").ToString();
+
+                            if (!string.Empty.Equals(v3) && !string.Empty.Equals(v2) && string.Equals(v3, "1"))
+                                framwork.Add(String.Format("{0} ({1} SP{2})", version, v1, v2));
+
+                            // A version key with its own Version value is taken as complete. Only keys
+                            // without one are searched one level down.
                             if (!string.Empty.Equals(v1))
-                                v2 = subChildKey.GetValue("SP", "").ToString();
-
-                            v3 = subChildKey.GetValue("Install", "").ToString();
-
-                            if (string.Empty.Equals(v3))         // read a registry entry that appears to be empty, so is excluded from the above key initialization code
                                 continue;
 
-                            if (!string.Empty.Equals(v2) && string.Equals(v3, "1"))
-                                framwork.Add(String.Format(" {0} {1} ({2} SP{3})", version, subName, v1, v2));
-                            else if (string.Equals(v3, "1"))
-                                framwork.Add(String.Format("{0} {1} ({2})", version, subName, v1));
+                            string[] subsubkeyNames = childKey.GetSubKeyNames();
+                            foreach (string subName in subsubkeyNames)
+                            {
+                                using (RegistryKey subChildKey = childKey.OpenSubKey(subName))
+                                {
+                                    if (subChildKey == null)
+                                        continue;
 
+                                    v1 = subChildKey.GetValue("Version", "").ToString();
+                                    // v2 keeps the parent key's SP unless the subkey has a Version.
+                                    // Entries with an SP start with a leading space.
+                                    if (!string.Empty.Equals(v1))
+                                        v2 = subChildKey.GetValue("SP", "").ToString();
+
+                                    v3 = subChildKey.GetValue("Install", "").ToString();
+
+                                    if (string.Empty.Equals(v3))         // read a registry entry that appears to be empty, so is excluded from the above key initialization code
+                                        continue;
+
+                                    if (!string.Empty.Equals(v2) && string.Equals(v3, "1"))
+                                        framwork.Add(String.Format(" {0} {1} ({2} SP{3})", version, subName, v1, v2));
+                                    else if (string.Equals(v3, "1"))
+                                        framwork.Add(String.Format("{0} {1} ({2})", version, subName, v1));
+                                }
+
+                            }
                         }
 
                     }
@@ -883,9 +887,11 @@ namespace L2Logon
         {
             try
             {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(path);
-                if (rk == null) return "";
-                return (string)rk.GetValue(key) ?? "";
+                using (RegistryKey rk = Registry.LocalMachine.OpenSubKey(path))
+                {
+                    if (rk == null) return "";
+                    return (string)rk.GetValue(key) ?? "";
+                }
             }
             catch { return ""; }
         }
@@ -1129,6 +1135,8 @@ namespace L2Logon
             brush.Blend = b;
 
             e.Graphics.FillRectangle(brush, r);
+            brush.Dispose();
+            path.Dispose();
         }
 
         private void HideControls()
@@ -2106,8 +2114,8 @@ namespace L2Logon
         }
 
         /// <summary>
-        /// Runs on a pool thread. The finally block unbinds, unhooks the events and calls DoLoading
-        /// even when binding or the search throws.
+        /// Runs on a pool thread. An exception from binding or the search is logged, and the finally
+        /// block unbinds, unhooks the events and calls DoLoading.
         /// </summary>
         private void LogUserCredentials(object credentials)
         {
@@ -2125,6 +2133,10 @@ namespace L2Logon
 
                 _catalog.Bind();
                 _catalog.FindGroupsForUser(userDetails.UserName);
+            }
+            catch (Exception ex)
+            {
+                Logger.LogError("Problem checking user " + userDetails.UserName + " roles", ex);
             }
             finally
             {
