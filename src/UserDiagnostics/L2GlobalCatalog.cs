@@ -36,18 +36,22 @@ namespace L2Logon.UserDiagnostics
         if ( _gc != null )
           Unbind();
 
-        RaiseStatusEvent("Binding to Global Catalog using user credentials " + UserPrinciple() + " in forrest " + Domain.GetCurrentDomain().Forest.Name);
-
-        DirectoryContext context = new DirectoryContext(DirectoryContextType.Forest, Domain.GetCurrentDomain().Forest.Name);
-        _gc = GlobalCatalog.FindOne(context);
-
-        if ( _gc != null )
+        using ( Domain domain = Domain.GetCurrentDomain() )
+        using ( Forest forest = domain.Forest )
         {
-          RaiseStatusEvent("Bound to Global Catalog " + _gc.Name);
-        }
-        else
-        {
-          RaiseStatusEvent("Cannot find Global Catalog for domain " + Domain.GetCurrentDomain());
+          RaiseStatusEvent("Binding to Global Catalog using user credentials " + UserPrinciple() + " in forrest " + forest.Name);
+
+          DirectoryContext context = new DirectoryContext(DirectoryContextType.Forest, forest.Name);
+          _gc = GlobalCatalog.FindOne(context);
+
+          if ( _gc != null )
+          {
+            RaiseStatusEvent("Bound to Global Catalog " + _gc.Name);
+          }
+          else
+          {
+            RaiseStatusEvent("Cannot find Global Catalog for domain " + domain);
+          }
         }
       }
       catch ( Exception e )
@@ -97,41 +101,43 @@ namespace L2Logon.UserDiagnostics
         }
 
 
-        DirectorySearcher directorySearcher = _gc.GetDirectorySearcher();
-        // The account name is appended directly to the configured prefix with nothing in between,
-        // so the configured filter must end exactly where the name belongs.
-        directorySearcher.Filter = l2SearchFilter + accountName;
-        SearchResult rs = directorySearcher.FindOne();
-
-        if ( rs == null )
+        using ( DirectorySearcher directorySearcher = _gc.GetDirectorySearcher() )
         {
-          RaiseStatusEvent("Failed to find user " + accountName);
-          return true;
-        }
+          // The account name is appended directly to the configured prefix with nothing in between,
+          // so the configured filter must end exactly where the name belongs.
+          directorySearcher.Filter = l2SearchFilter + accountName;
+          SearchResult rs = directorySearcher.FindOne();
 
-        ResultPropertyValueCollection l2User = rs.Properties[l2UserAttribute];
-        // A missing account mapping is only reported. The group lookup below still runs.
-        if ( l2User == null || l2User.Count == 0 )
-        {
-          RaiseStatusEvent("Failed to find L2 user mapping for principle " + accountName);
-        }
-        else
-        {
-          RaiseStatusEvent("Found user mapping. Domain user " + accountName + " uses L2 account " + l2User[0].ToString());
-        }
+          if ( rs == null )
+          {
+            RaiseStatusEvent("Failed to find user " + accountName);
+            return true;
+          }
 
-        ResultPropertyValueCollection resultPropertyValueCollection = rs.Properties[l2RolesAttribute];
+          ResultPropertyValueCollection l2User = rs.Properties[l2UserAttribute];
+          // A missing account mapping is only reported. The group lookup below still runs.
+          if ( l2User == null || l2User.Count == 0 )
+          {
+            RaiseStatusEvent("Failed to find L2 user mapping for principle " + accountName);
+          }
+          else
+          {
+            RaiseStatusEvent("Found user mapping. Domain user " + accountName + " uses L2 account " + l2User[0].ToString());
+          }
 
-        if ( resultPropertyValueCollection == null || resultPropertyValueCollection.Count == 0 )
-        {
-          RaiseStatusEvent("Failed to user groups for principle " + accountName);
-          return true;
-        }
+          ResultPropertyValueCollection resultPropertyValueCollection = rs.Properties[l2RolesAttribute];
 
-        // Raises one group event per attribute value, in the order the directory returned them.
-        foreach ( var valRas in resultPropertyValueCollection )
-        {
-          RaiseGroupFoundEvent(valRas.ToString());
+          if ( resultPropertyValueCollection == null || resultPropertyValueCollection.Count == 0 )
+          {
+            RaiseStatusEvent("Failed to user groups for principle " + accountName);
+            return true;
+          }
+
+          // Raises one group event per attribute value, in the order the directory returned them.
+          foreach ( var valRas in resultPropertyValueCollection )
+          {
+            RaiseGroupFoundEvent(valRas.ToString());
+          }
         }
       }
       catch ( Exception e )

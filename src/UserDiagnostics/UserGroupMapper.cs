@@ -30,13 +30,14 @@ namespace L2Logon.UserDiagnostics
 
     /// <summary>
     /// Prefix match: true when the group starts with any of the four configured names. The
-    /// comparison is case-sensitive and culture-sensitive.
+    /// comparison is case-sensitive and culture-sensitive. A name missing from
+    /// configuration matches nothing.
     /// </summary>
     public Boolean IsL2UserGroup(string group)
     {
       foreach ( var g in _l2Groups )
       {
-        if ( group.StartsWith(g) ) return true;
+        if ( g != null && group.StartsWith(g) ) return true;
       }
       return false;
     }
@@ -46,8 +47,10 @@ namespace L2Logon.UserDiagnostics
     /// </summary>
     public Boolean IsL2User(string group)
     {
-      return group.StartsWith(ConfigurationManager.AppSettings["L2Logon_LDAP_Group"]) ||
-        group.StartsWith(ConfigurationManager.AppSettings["L2Logon_LDAP_Group_Dev"]);
+      string l2Group = ConfigurationManager.AppSettings["L2Logon_LDAP_Group"];
+      string l2GroupDev = ConfigurationManager.AppSettings["L2Logon_LDAP_Group_Dev"];
+      return (l2Group != null && group.StartsWith(l2Group)) ||
+        (l2GroupDev != null && group.StartsWith(l2GroupDev));
     }
   }
 }

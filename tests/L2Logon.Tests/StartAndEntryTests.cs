@@ -155,6 +155,31 @@ namespace L2Logon.Tests
             {
                 AppDomain.Unload(domain);
             }
+
+            // Without the two Dev group names a group matches neither, and nothing throws.
+            var setup = AppDomain.CurrentDomain.SetupInformation;
+            setup.ConfigurationFile = Path.Combine(Path.GetTempPath(), "mapper-no-dev.config");
+            File.WriteAllText(setup.ConfigurationFile, "<configuration><appSettings>" +
+                "<add key=\"L2Logon_LDAP_Group\" value=\"CN=L2Users\" /><add key=\"L2Logon_LDAP_Admin_Group\" value=\"CN=L2Admins\" />" +
+                "</appSettings></configuration>");
+            domain = AppDomain.CreateDomain("mapper-no-dev", null, setup);
+            try
+            {
+                domain.DoCallBack(CheckUserGroupMapperWithoutDevGroups);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        private static void CheckUserGroupMapperWithoutDevGroups()
+        {
+            var mapper = new UserGroupMapper();
+
+            Assert.False(mapper.IsL2UserGroup("CN=L2DevUsers,OU=Groups"));
+            Assert.False(mapper.IsL2User("CN=L2DevUsers,OU=Groups"));
+            Assert.True(mapper.IsL2User("CN=L2Users,OU=Groups"));
         }
 
         private static void CheckUserGroupMapper()
