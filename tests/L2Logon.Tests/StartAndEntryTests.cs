@@ -146,15 +146,7 @@ namespace L2Logon.Tests
         {
             // Once a SOAP proxy has run, Mono's System.Web answers for the application settings, so
             // the mapper reads App.config in a domain of its own.
-            var domain = AppDomain.CreateDomain("mapper", null, AppDomain.CurrentDomain.SetupInformation);
-            try
-            {
-                domain.DoCallBack(CheckUserGroupMapper);
-            }
-            finally
-            {
-                AppDomain.Unload(domain);
-            }
+            RunInOwnDomain(AppDomain.CurrentDomain.SetupInformation, CheckUserGroupMapper);
 
             // Without the two Dev group names a group matches neither, and nothing throws.
             var setup = AppDomain.CurrentDomain.SetupInformation;
@@ -162,10 +154,15 @@ namespace L2Logon.Tests
             File.WriteAllText(setup.ConfigurationFile, "<configuration><appSettings>" +
                 "<add key=\"L2Logon_LDAP_Group\" value=\"CN=L2Users\" /><add key=\"L2Logon_LDAP_Admin_Group\" value=\"CN=L2Admins\" />" +
                 "</appSettings></configuration>");
-            domain = AppDomain.CreateDomain("mapper-no-dev", null, setup);
+            RunInOwnDomain(setup, CheckUserGroupMapperWithoutDevGroups);
+        }
+
+        private static void RunInOwnDomain(AppDomainSetup setup, CrossAppDomainDelegate check)
+        {
+            var domain = AppDomain.CreateDomain("mapper", null, setup);
             try
             {
-                domain.DoCallBack(CheckUserGroupMapperWithoutDevGroups);
+                domain.DoCallBack(check);
             }
             finally
             {
