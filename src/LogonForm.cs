@@ -1826,21 +1826,20 @@ namespace L2Logon
         /// </summary>
         private bool DoWeHaveAdminYes()
         {
-            RegistryKey myCU = Registry.CurrentUser;
-            RegistryKey Demo0001 = myCU.OpenSubKey("IG");
-            if (Demo0001 == null)
+            RegistryKey igKey = Registry.CurrentUser.OpenSubKey("IG");
+            if (igKey == null)
             {
                 return false;
             }
 
-            object myData = Demo0001.GetValue("Administrator", "");
+            object administrator = igKey.GetValue("Administrator", "");
 
-            if (myData == null)
+            if (administrator == null)
             {
                 return false;
             }
 
-            if (myData.ToString() == @"Y")
+            if (administrator.ToString() == @"Y")
             {
                 return true;
             }
@@ -1868,24 +1867,23 @@ namespace L2Logon
             _mDicL2System.Add("Test", "Connection_Test.xml");
             _mDicL2System.Add("Demo", "Connection_Demo.xml");
 
-            RegistryKey myCU = Registry.CurrentUser;
-            RegistryKey Demo0001 = myCU.OpenSubKey("IG");
-            if (Demo0001 == null)
+            RegistryKey igKey = Registry.CurrentUser.OpenSubKey("IG");
+            if (igKey == null)
             {
                 AdminPanel.Visible = false;
             }
             else
             {
 
-                object myData = Demo0001.GetValue("Administrator", "");
+                object administrator = igKey.GetValue("Administrator", "");
 
-                if (myData == null)
+                if (administrator == null)
                 {
                     AdminPanel.Visible = false;
                 }
                 else
                 {
-                    if (@"Y" == myData.ToString())
+                    if (@"Y" == administrator.ToString())
                     {
                         _mBIsAdmin = true;
                         AdminPanel.Visible = true;
