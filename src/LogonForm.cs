@@ -94,9 +94,9 @@ namespace L2Logon
         private readonly System.Timers.Timer _instanceControlTimer = new System.Timers.Timer();
         private const int InstanceCheckerInterval = 1000;
 
-        private bool _mBIsAdmin;
-        private Dictionary<string, string> _mDicAuthentication;
-        private Dictionary<string, string> _mDicL2System;
+        private bool _isAdmin;
+        private Dictionary<string, string> _authenticationUrls;
+        private Dictionary<string, string> _connectionFiles;
 
         private bool _canShowPatcherCombo;
         private bool _wantToShowPatcherCombo;
@@ -1255,7 +1255,7 @@ namespace L2Logon
 
             // Administrators run the directory role lookup on a pool thread, and DoLoading is
             // called from its finally block. Everyone else goes straight to DoLoading.
-            if (_mBIsAdmin)
+            if (_isAdmin)
             {
                 SetCheckingRolesMessage();
 
@@ -1407,20 +1407,20 @@ namespace L2Logon
                     // Demo is chosen when the L2 user name contains "DEMO-" (case-sensitive) or
                     // the box is ticked. Administrators get the auto-logon environment or the
                     // combo's file, and everyone else gets Default. _autoLogonEnv must be a key of
-                    // _mDicL2System.
-                    var configFile = _mDicL2System["Default"];
+                    // _connectionFiles.
+                    var configFile = _connectionFiles["Default"];
                     
                     if (_l2Username.Contains("DEMO-") || chkDemo.Checked)
                     {
-                        configFile = _mDicL2System["Demo"];
+                        configFile = _connectionFiles["Demo"];
                     }
                     else
                     {
-                        if (_mBIsAdmin)
+                        if (_isAdmin)
                         {
                             if (_doAutoLogin)
                             {
-                                configFile = _mDicL2System[_autoLogonEnv];
+                                configFile = _connectionFiles[_autoLogonEnv];
                             }
                             else
                             {
@@ -1544,7 +1544,7 @@ namespace L2Logon
             }
             else
             {
-                if (_mBIsAdmin)
+                if (_isAdmin)
                 {
                     if (_doAutoLogin && !string.IsNullOrEmpty(_autoLogonEnv))
                     {
@@ -1676,15 +1676,15 @@ namespace L2Logon
                 string originalWebServiceURL = service.Url;
                 if (strUserName.ToUpper().Contains("DEMO-"))
                 {
-                    service.Url = _mDicAuthentication["Demo"];
+                    service.Url = _authenticationUrls["Demo"];
                 }
                 else
                 {
-                    if (_mBIsAdmin)
+                    if (_isAdmin)
                     {
                         if (_doAutoLogin && !string.IsNullOrEmpty(_autoLogonEnv))
                         {
-                            service.Url = _mDicAuthentication[_autoLogonAuthentication];
+                            service.Url = _authenticationUrls[_autoLogonAuthentication];
                         }
                         else
                         {
@@ -1693,7 +1693,7 @@ namespace L2Logon
                     }
                     else
                     {
-                        service.Url = _mDicAuthentication["Production"];
+                        service.Url = _authenticationUrls["Production"];
                     }
                 }
 
@@ -1792,7 +1792,7 @@ namespace L2Logon
 
         private void Form1Shown(object sender, EventArgs e)
         {
-            // EnableDemoLogin depends on _mBIsAdmin, which OnLoad has set. Shown fires after OnLoad
+            // EnableDemoLogin depends on _isAdmin, which OnLoad has set. Shown fires after OnLoad
             // and Go have run.
             FormClosing += Form1FormClosing;
 
@@ -1817,7 +1817,7 @@ namespace L2Logon
 
         private void EnableDemoLogin()
         {
-            chkDemo.Visible = _mBIsAdmin ? true : false;
+            chkDemo.Visible = _isAdmin ? true : false;
         }
 
         /// <summary>
@@ -1853,19 +1853,19 @@ namespace L2Logon
         /// </summary>
         private void LoadRegistrySettings()
         {
-            _mDicAuthentication = new Dictionary<string, string>();
-            _mDicAuthentication.Add("Production", "https://www.logon-service.example/enterprise/webservices9/AuthenticationService");
-            _mDicAuthentication.Add("Pre-Production", "https://web.logon-service.example/enterprise/webservices9/AuthenticationService");
-            _mDicAuthentication.Add("Test", "http://net.logon-service.example/enterprise/webservices9/AuthenticationService");
-            _mDicAuthentication.Add("Demo", "https://demo.logon-service.example/enterprise/webservices9/AuthenticationService");
+            _authenticationUrls = new Dictionary<string, string>();
+            _authenticationUrls.Add("Production", "https://www.logon-service.example/enterprise/webservices9/AuthenticationService");
+            _authenticationUrls.Add("Pre-Production", "https://web.logon-service.example/enterprise/webservices9/AuthenticationService");
+            _authenticationUrls.Add("Test", "http://net.logon-service.example/enterprise/webservices9/AuthenticationService");
+            _authenticationUrls.Add("Demo", "https://demo.logon-service.example/enterprise/webservices9/AuthenticationService");
 
-            _mDicL2System = new Dictionary<string, string>();
+            _connectionFiles = new Dictionary<string, string>();
             // "Default" exists only for connection files and maps to the same file as Production.
-            _mDicL2System.Add("Default", "Connection.xml");
-            _mDicL2System.Add("Production", "Connection.xml");
-            _mDicL2System.Add("Pre-Production", "Connection_Preprod.xml");
-            _mDicL2System.Add("Test", "Connection_Test.xml");
-            _mDicL2System.Add("Demo", "Connection_Demo.xml");
+            _connectionFiles.Add("Default", "Connection.xml");
+            _connectionFiles.Add("Production", "Connection.xml");
+            _connectionFiles.Add("Pre-Production", "Connection_Preprod.xml");
+            _connectionFiles.Add("Test", "Connection_Test.xml");
+            _connectionFiles.Add("Demo", "Connection_Demo.xml");
 
             RegistryKey igKey = Registry.CurrentUser.OpenSubKey("IG");
             if (igKey == null)
@@ -1885,17 +1885,17 @@ namespace L2Logon
                 {
                     if (@"Y" == administrator.ToString())
                     {
-                        _mBIsAdmin = true;
+                        _isAdmin = true;
                         AdminPanel.Visible = true;
-                        BindingSource source1 = new BindingSource();
-                        source1.DataSource = _mDicAuthentication;
-                        URLSelection.DataSource = source1;
+                        BindingSource authenticationSource = new BindingSource();
+                        authenticationSource.DataSource = _authenticationUrls;
+                        URLSelection.DataSource = authenticationSource;
                         URLSelection.DisplayMember = "Key";
                         URLSelection.ValueMember = "Value";
 
-                        BindingSource source2 = new BindingSource();
-                        source2.DataSource = _mDicL2System;
-                        L2InstanceSelection.DataSource = source2;
+                        BindingSource connectionFileSource = new BindingSource();
+                        connectionFileSource.DataSource = _connectionFiles;
+                        L2InstanceSelection.DataSource = connectionFileSource;
                         L2InstanceSelection.DisplayMember = "Key";
                         L2InstanceSelection.ValueMember = "Value";
                     }
