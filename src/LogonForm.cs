@@ -721,14 +721,14 @@ namespace L2Logon
         {
             // Example entry: key "v3.5" with Version "3.5.1", SP "1" and Install "1" gives "v3.5
             // (3.5.1 SP1)". Any exception is logged, and the entries gathered so far are returned.
-            List<string> framwork = new List<string>();
+            List<string> frameworks = new List<string>();
 
             try
             {
                 using (RegistryKey ndpKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\NET Framework Setup\NDP\"))
                 {
                     if (ndpKey == null)
-                        return framwork;
+                        return frameworks;
 
                     string[] subkeyNames = ndpKey.GetSubKeyNames();
                     foreach (string version in subkeyNames)
@@ -743,16 +743,16 @@ namespace L2Logon
                             if (childKey == null)
                                 continue;
 
-                            var v1 = childKey.GetValue("Version", "").ToString();
-                            var v2 = childKey.GetValue("SP", "").ToString();
-                            var v3 = childKey.GetValue("Install", "").ToString();
+                            var installedVersion = childKey.GetValue("Version", "").ToString();
+                            var servicePack = childKey.GetValue("SP", "").ToString();
+                            var install = childKey.GetValue("Install", "").ToString();
 
-                            if (!string.Empty.Equals(v3) && !string.Empty.Equals(v2) && string.Equals(v3, "1"))
-                                framwork.Add(String.Format("{0} ({1} SP{2})", version, v1, v2));
+                            if (!string.Empty.Equals(install) && !string.Empty.Equals(servicePack) && string.Equals(install, "1"))
+                                frameworks.Add(String.Format("{0} ({1} SP{2})", version, installedVersion, servicePack));
 
                             // A version key with its own Version value is taken as complete. Only keys
                             // without one are searched one level down.
-                            if (!string.Empty.Equals(v1))
+                            if (!string.Empty.Equals(installedVersion))
                                 continue;
 
                             string[] subsubkeyNames = childKey.GetSubKeyNames();
@@ -763,21 +763,21 @@ namespace L2Logon
                                     if (subChildKey == null)
                                         continue;
 
-                                    v1 = subChildKey.GetValue("Version", "").ToString();
-                                    // v2 keeps the parent key's SP unless the subkey has a Version.
+                                    installedVersion = subChildKey.GetValue("Version", "").ToString();
+                                    // servicePack keeps the parent key's SP unless the subkey has a Version.
                                     // Entries with an SP start with a leading space.
-                                    if (!string.Empty.Equals(v1))
-                                        v2 = subChildKey.GetValue("SP", "").ToString();
+                                    if (!string.Empty.Equals(installedVersion))
+                                        servicePack = subChildKey.GetValue("SP", "").ToString();
 
-                                    v3 = subChildKey.GetValue("Install", "").ToString();
+                                    install = subChildKey.GetValue("Install", "").ToString();
 
-                                    if (string.Empty.Equals(v3))         // read a registry entry that appears to be empty, so is excluded from the above key initialization code
+                                    if (string.Empty.Equals(install))         // read a registry entry that appears to be empty, so is excluded from the above key initialization code
                                         continue;
 
-                                    if (!string.Empty.Equals(v2) && string.Equals(v3, "1"))
-                                        framwork.Add(String.Format(" {0} {1} ({2} SP{3})", version, subName, v1, v2));
-                                    else if (string.Equals(v3, "1"))
-                                        framwork.Add(String.Format("{0} {1} ({2})", version, subName, v1));
+                                    if (!string.Empty.Equals(servicePack) && string.Equals(install, "1"))
+                                        frameworks.Add(String.Format(" {0} {1} ({2} SP{3})", version, subName, installedVersion, servicePack));
+                                    else if (string.Equals(install, "1"))
+                                        frameworks.Add(String.Format("{0} {1} ({2})", version, subName, installedVersion));
                                 }
 
                             }
@@ -791,7 +791,7 @@ namespace L2Logon
                 Logger.LogCritical("Failed to retrieve .NET Framework Version: " + e.Message);
             }
 
-            return framwork;
+            return frameworks;
         }
 
         private void Instance_ConnectionAttemptSucceeded()
@@ -834,8 +834,8 @@ namespace L2Logon
 
                 Logger.LogInfo("SecomConnection.Instance.AddInterest - OnBusinessMessage");
 
-                var assemblies = GetDotNetFrameworkVersions();
-                var version = string.Join(", ", assemblies.ToArray());
+                var frameworks = GetDotNetFrameworkVersions();
+                var version = string.Join(", ", frameworks.ToArray());
 
                 _userText = string.Format("{0}, {1}, .NET {2} OS: {3}",
                                           string.IsNullOrEmpty(user) ? "Error Getting User Name" : user,
