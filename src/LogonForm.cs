@@ -509,13 +509,11 @@ namespace L2Logon
                         // yields ",x".
                         string hft;
                         string soh;
-                        string hftFixFieldVal = string.Empty;
-                        message.TryGet(FixTag.HFTClients, out soh);
-                        message.TryGet(FixTag.SOHProvisioningEntity, out hft);
+                        message.TryGet(FixTag.HFTClients, out hft);
+                        message.TryGet(FixTag.SOHProvisioningEntity, out soh);
                         hft = (hft == null) ? string.Empty : hft;
                         soh = (soh == null) ? string.Empty : soh;
-                        hftFixFieldVal = hft + ',' + soh;
-                        UserManager.SetHFTClients(hftFixFieldVal);
+                        UserManager.SetHFTClients(soh + ',' + hft);
 
                         // Without PreviewRelease, sub-accounts are requested and completion comes
                         // later through DownloadCompleteEvent. With it, the request string already
