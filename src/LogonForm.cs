@@ -910,22 +910,22 @@ namespace L2Logon
 
         private String GetOSFromAPI()
         {
-            OperatingSystem _os = System.Environment.OSVersion;
-            Version _version = _os.Version;
+            OperatingSystem os = System.Environment.OSVersion;
+            Version version = os.Version;
 
             String operatingSystem = "";
 
             // Unlisted platform and version pairs leave the result empty, so GetOS falls back to
             // "unknown".
-            if (_os.Platform == PlatformID.Win32Windows)
+            if (os.Platform == PlatformID.Win32Windows)
             {
-                switch (_version.Minor)
+                switch (version.Minor)
                 {
                     case 0:
                         operatingSystem = "95";
                         break;
                     case 10:
-                        if (_version.Revision.ToString() == "2222A")
+                        if (version.Revision.ToString() == "2222A")
                             operatingSystem = "98SE";
                         else
                             operatingSystem = "98";
@@ -937,9 +937,9 @@ namespace L2Logon
                         break;
                 }
             }
-            else if (_os.Platform == PlatformID.Win32NT)
+            else if (os.Platform == PlatformID.Win32NT)
             {
-                switch (_version.Major)
+                switch (version.Major)
                 {
                     case 3:
                         operatingSystem = "NT 3.51";
@@ -948,17 +948,17 @@ namespace L2Logon
                         operatingSystem = "NT 4.0";
                         break;
                     case 5:
-                        if (_version.Minor == 0)
+                        if (version.Minor == 0)
                             operatingSystem = "2000";
                         else
                             operatingSystem = "XP";
                         break;
                     case 6:
-                        if (_version.Minor == 0)
+                        if (version.Minor == 0)
                             operatingSystem = "Vista";
-                        else if (_version.Minor == 1)
+                        else if (version.Minor == 1)
                             operatingSystem = "7";
-                        else if (_version.Minor == 2)
+                        else if (version.Minor == 2)
                             operatingSystem = "8 or 10";
                         else
                             operatingSystem = "8.1";
@@ -975,9 +975,9 @@ namespace L2Logon
                 operatingSystem = "Windows " + operatingSystem;
                 // The service pack is appended after a space when present, e.g. "Windows 7 Service
                 // Pack 1".
-                if (_os.ServicePack != "")
+                if (os.ServicePack != "")
                 {
-                    operatingSystem = operatingSystem + " " + _os.ServicePack;
+                    operatingSystem = operatingSystem + " " + os.ServicePack;
                 }
             }
 
@@ -1009,7 +1009,7 @@ namespace L2Logon
                     DisconnectErrorForm disconnectErrorForm = new DisconnectErrorForm();
                     var failedConnections = _connections.ConnectionList.FindAll(x => x.ConnectionFailed);
 
-                    disconnectErrorForm.OnConnectionFailure(string.Join(",", failedConnections.ConvertAll(x => x.URL).ToArray()).ToString());
+                    disconnectErrorForm.OnConnectionFailure(string.Join(",", failedConnections.ConvertAll(x => x.URL).ToArray()));
                     disconnectErrorForm.ShowDialog(this);
 
                     // Close raises FormClosing, which sends a logout message when _logged is set.
@@ -1117,8 +1117,7 @@ namespace L2Logon
             Rectangle r = new Rectangle(0, 0, this.Width, this.Height);
 
             GraphicsPath path = new GraphicsPath();
-            Rectangle rect = new Rectangle(0, 0, this.Width, this.Height);
-            path.AddRectangle(rect);
+            path.AddRectangle(r);
             PathGradientBrush brush = new PathGradientBrush(path);
             brush.SetSigmaBellShape(.6f, .9f);
             brush.FocusScales = new PointF(.2f, .99f);
@@ -1161,7 +1160,7 @@ namespace L2Logon
             MethodInvoker closingAction = null;
             try
             {
-                closingAction = closingAction ?? new MethodInvoker(() =>
+                closingAction = new MethodInvoker(() =>
                 {
                     if (_logged)
                     {
@@ -1237,7 +1236,7 @@ namespace L2Logon
             // The logger location follows the typed user name before any logon messages are
             // logged.
             Logger.UpdateLoggerLocation(UsrName.Text);
-            UserCredentials credentials = new L2Logon.UserDiagnostics.UserCredentials(UsrName.Text, Password.Text);
+            UserCredentials credentials = new UserCredentials(UsrName.Text, Password.Text);
 
             //Force competition of update of config files
             RemoteConfigService.Instance.SetUserAccount(UsrName.Text.ToLower());
@@ -1337,7 +1336,7 @@ namespace L2Logon
                 BeginInvoke(new Action<object>(DoLoading), new object[] { credentials });
             else
             {
-                L2Logon.UserDiagnostics.UserCredentials userCredentials = credentials as L2Logon.UserDiagnostics.UserCredentials;
+                UserCredentials userCredentials = credentials as UserCredentials;
                 if (userCredentials == null)
                     return;
 
@@ -1599,7 +1598,7 @@ namespace L2Logon
         {
             UsrName.Text = userName;
             Password.Text = password;
-            DoLoading(new L2Logon.UserDiagnostics.UserCredentials(UsrName.Text, Password.Text));
+            DoLoading(new UserCredentials(UsrName.Text, Password.Text));
         }
 
         private void EnterDetailsMode()
