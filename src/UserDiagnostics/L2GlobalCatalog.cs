@@ -134,9 +134,9 @@ namespace L2Logon.UserDiagnostics
           }
 
           // Raises one group event per attribute value, in the order the directory returned them.
-          foreach ( var valRas in resultPropertyValueCollection )
+          foreach ( var role in resultPropertyValueCollection )
           {
-            RaiseGroupFoundEvent(valRas.ToString());
+            RaiseGroupFoundEvent(role.ToString());
           }
         }
       }
